@@ -290,7 +290,7 @@ namespace ClockDaddy
             var style = Settings.MessageStyle.Value;
             // Never expands without a ready clock, since Expand reads the local player and the
             // environment.
-            if (style == ReminderMessage.Hidden || MessageHud.instance == null || !GameClock.Ready) return;
+            if (style == ReminderMessage.None || MessageHud.instance == null || !GameClock.Ready) return;
             if (string.IsNullOrEmpty(template)) return;
 
             string text = GameClock.Expand(template, this);
