@@ -154,6 +154,7 @@ public sealed class Host
                 break;
             case "button":
                 GUILayout.PendingClick = arg;
+                Engine.Queue(new Event { type = EventType.MouseUp });
                 Engine.RunFrame();
                 if (GUILayout.PendingClick != null) _out.WriteLine("no button '" + arg + "' on screen");
                 GUILayout.PendingClick = null;

@@ -375,14 +375,15 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        /// <summary>The label of the button the host clicks in the next frame; cleared once a button takes it.</summary>
+        /// <summary>The label of the button the host clicks with the next MouseUp; cleared once a button takes it.</summary>
         public static string PendingClick;
 
         public static bool Button(string text, params GUILayoutOption[] options)
         {
-            if (Event.current?.type == EventType.Repaint) GUI.Drawn.Add(new Drawn { text = text, button = true });
-            if (text != PendingClick) return false;
+            if (Event.current.type == EventType.Repaint) GUI.Drawn.Add(new Drawn { text = text, button = true });
+            if (Event.current.type != EventType.MouseUp || text != PendingClick) return false;
             PendingClick = null;
+            Event.current.Use();
             return true;
         }
 
