@@ -247,7 +247,7 @@ public sealed class Host
         foreach (var d in GUI.Drawn)
         {
             if (d.button) _out.WriteLine("  button [" + d.text + "]");
-            else if (d.texture != null) _out.WriteLine("  texture " + d.rect + " " + d.texture + " #" + d.color);
+            else if (d.image != null) _out.WriteLine("  texture " + d.rect + " " + d.image.name + " " + d.image.width + "x" + d.image.height + " #" + d.color);
             else _out.WriteLine("  label " + d.rect + " #" + d.color + " size " + d.size + (d.bold ? " bold " : " ") + d.font + ": " + d.text.Replace("\n", "\\n"));
         }
         if (GUI.Drawn.Count == 0) _out.WriteLine("  (nothing drawn)");

@@ -338,12 +338,13 @@ namespace UnityEngine
 
     public sealed class GUISkin { public GUIStyle label = new GUIStyle(); }
 
-    /// <summary>What the frame's Repaint drew: a label's text, a texture's name or a button's label.</summary>
+    /// <summary>What the frame's Repaint drew: a label's text, a texture or a button's label.</summary>
     public sealed class Drawn
     {
         public Rect rect;
         public Color color;
-        public string text, texture, font;
+        public Texture image;
+        public string text, font;
         public int size;
         public bool bold, button;
     }
@@ -367,7 +368,7 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
-            if (Repaint) Drawn.Add(new Drawn { rect = position, texture = image.name, color = color });
+            if (Repaint) Drawn.Add(new Drawn { rect = position, image = image, color = color });
         }
     }
 
