@@ -41,7 +41,7 @@ namespace ClockDaddy.Tests
         public void Expand_of_a_template_without_braces_reads_nothing_from_the_world()
         {
             var world = new World();
-            Player.m_localPlayer = null;
+            EnvMan.instance = null;
 
             Assert.Equal("plain\ntext", GameClock.Expand(@"plain\ntext", world.Host.Plugin.Reminder));
             Assert.Equal("", GameClock.Expand(null, world.Host.Plugin.Reminder));

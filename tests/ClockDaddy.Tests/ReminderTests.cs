@@ -121,6 +121,7 @@ namespace ClockDaddy.Tests
             var log = world.Run("home off", "time 16:30", "wait 40", "day 2", "time 16:30", "wait 40");
 
             Assert.Equal(1, World.Count(log, "message Center: A real Viking would have a bed by now."));
+            Assert.Contains("day 1 16:30  message Center: A real Viking", log);
             Assert.DoesNotContain("sound", log);
         }
 
@@ -142,7 +143,7 @@ namespace ClockDaddy.Tests
             var world = new World();
             Assert.Contains("message TopLeft: ClockDaddy: nothing to snooze.", world.Run("key PageDown"));
 
-            world.Run("time 17:00");
+            world.Run("set " + Bed + "Repeat Every (seconds)=0", "time 17:00");
             Assert.Contains("message TopLeft: ClockDaddy: snoozed for 3m 00s.", world.Run("key PageDown"));
             Assert.DoesNotContain(Ping, world.Run("wait 179"));
             Assert.Contains(Ping, world.Run("wait 2"));

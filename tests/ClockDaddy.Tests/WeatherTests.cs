@@ -31,11 +31,11 @@ namespace ClockDaddy.Tests
         [Fact]
         public void Forecasting_leaves_the_shared_random_state_as_it_was()
         {
-            new World();
+            var world = new World();
             UnityEngine.Random.InitState(12345);
             var before = UnityEngine.Random.state;
 
-            Weather.Update();
+            world.Run("wait 1");
             Assert.NotNull(Weather.NextEnv);
             Assert.Equal(before, UnityEngine.Random.state);
         }
