@@ -236,7 +236,7 @@ public sealed class Host
     {
         var id = new ZDOID { m_id = ++_lastId };
         var p = new Player { m_zdo = new ZDO { m_uid = id } };
-        ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = "Player" + id.m_id, m_characterID = id });
+        ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_characterID = id });
         if (inReach || ZNet.instance.IsServer()) ZDOMan.instance.m_objects[id] = p.m_zdo;
         if (inReach) Player.s_players.Add(p);
         return p;

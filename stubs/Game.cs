@@ -168,7 +168,6 @@ public class ZNet
 
     public class PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
     }
 

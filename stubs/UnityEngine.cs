@@ -97,7 +97,7 @@ namespace UnityEngine
         public static int height { get; set; }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -239,7 +239,7 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 }
 
-    public enum FilterMode { Point, Bilinear }
+    public enum FilterMode { Bilinear }
 
     public class Texture : Object
     {
@@ -293,13 +293,13 @@ namespace UnityEngine
         public void Use() => type = EventType.Used;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft }
 
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Overflow }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill, ScaleToFit }
 
     public sealed class GUIContent { public string text; }
 
