@@ -467,8 +467,8 @@ namespace ClockDaddy
                     break;
                 }
                 // RIFF chunks are word-aligned: an odd-sized chunk is followed by one padding
-                // byte.
-                p = at + size + (size & 1);
+                // byte. A size running past the end of the file ends the scan.
+                p = (int)Math.Min((long)at + size + (size & 1), b.Length);
             }
 
             if (dataAt < 0 || channels < 1 || rate < 1)

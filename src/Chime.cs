@@ -165,8 +165,8 @@ namespace ClockDaddy
                     break;
                 }
                 // Chunk bodies are padded to even length: a 5-byte body puts the next chunk 6
-                // bytes on.
-                p = body + size + (size & 1);
+                // bytes on. A size running past the end of the file ends the walk.
+                p = (int)Math.Min((long)body + size + (size & 1), b.Length);
             }
             if (dataAt < 0 || channels < 1 || rate < 1)
             {
