@@ -1,17 +1,16 @@
-using System;
 using System.IO;
-using System.Reflection;
+using System.Text.RegularExpressions;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 
 namespace ClockDaddy
 {
-    [BepInPlugin("com.braderix.clockdaddy", "ClockDaddy", "0.4.0")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public class ClockDaddyPlugin : BaseUnityPlugin
     {
-        // the plugin's former GUID: a settings file left under it is moved to the current name
         public const string PluginGuid = "com.braderix.clockdaddy";
+        // the plugin's former GUID: a settings file left under it is moved to the current name
         private const string OldPluginGuid = "com.zallevel.clockdaddy";
         public const string PluginName = "ClockDaddy";
         public const string PluginVersion = "0.4.0";
@@ -254,11 +253,11 @@ namespace ClockDaddy
             if (PointerFree) DrawDragFrame(rect, _dragging == DragWeather);
         }
 
+        private static bool PointerFree => Cursor.visible && Cursor.lockState != CursorLockMode.Locked;
+
         // drag handling for one display: call while laying out (repaint false) - it hit-tests
         // the rect, records the grab offset on left press, a middle click resets the position, and
         // on release writes the anchor back to the config as a percentage of the screen
-        private static bool PointerFree => Cursor.visible && Cursor.lockState != CursorLockMode.Locked;
-
         private void Drag(int id, Rect rect, float anchorDx, BepInEx.Configuration.ConfigEntry<float> px, BepInEx.Configuration.ConfigEntry<float> py)
         {
             var e = Event.current;
@@ -323,9 +322,8 @@ namespace ClockDaddy
             return r;
         }
 
-        private static readonly System.Text.RegularExpressions.Regex ColorTags =
-            new System.Text.RegularExpressions.Regex("</?color[^>]*>",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly Regex ColorTags =
+            new Regex("</?color[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private void DrawText(Rect rect, string text, GUIStyle style, Color color, float scale)
         {
