@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -85,9 +84,8 @@ namespace ClockDaddy
         /// </summary>
         private static string[] BuildTimeChoices()
         {
-            // Sized by the literal 96 because ChoiceCount, declared below, is a const and already
-            // folded in; 96 quarter hours make 24 hours, so the last entry is 11:45 PM.
-            var times = new string[96];
+            // 96 quarter hours make 24 hours, so the last entry is 11:45 PM.
+            var times = new string[ChoiceCount];
             for (var n = 0; n < ChoiceCount; n++)
                 times[n] = DateTime.Today.AddMinutes(n * 15).ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture);
             return times;
@@ -263,7 +261,7 @@ namespace ClockDaddy
         /// <summary>The Test button sits where the value box would be, so it takes the whole row.</summary>
         private static void DrawTestButtons(ConfigEntryBase _)
         {
-            UnityEngine.GUILayout.BeginHorizontal();
+            GUILayout.BeginHorizontal();
             // Every button uses Instance?. so pressing one before the plugin exists does nothing
             // instead of throwing.
             if (GUILayout.Button("Test Ping", GUILayout.ExpandWidth(true)))
@@ -278,7 +276,7 @@ namespace ClockDaddy
             // panel.
             if (GUILayout.Button(ReminderEnabled.Value ? "Alarm: ON" : "Alarm: OFF", GUILayout.ExpandWidth(true)))
                 ClockDaddyPlugin.Instance?.Reminder.ToggleEnabled();
-            UnityEngine.GUILayout.EndHorizontal();
+            GUILayout.EndHorizontal();
         }
     }
 
@@ -466,8 +464,8 @@ namespace ClockDaddy
         /// Exact, case-sensitive keys. Names not listed here fall through to the word split in
         /// DisplayName.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, string> Names =
-            new System.Collections.Generic.Dictionary<string, string>
+        private static readonly Dictionary<string, string> Names =
+            new Dictionary<string, string>
             {
                 { "Clear", "Clear" }, { "Misty", "Misty" }, { "Rain", "Rain" }, { "LightRain", "Light Rain" },
                 { "ThunderStorm", "Thunderstorm" }, { "Snow", "Snow" }, { "SnowStorm", "Snowstorm" },
@@ -510,8 +508,8 @@ namespace ClockDaddy
     /// <summary>Small PNG icons for each weather kind, bundled in the mod, easy to swap out.</summary>
     internal static class WeatherIcons
     {
-        private static readonly System.Collections.Generic.Dictionary<string, Texture2D> Cache =
-            new System.Collections.Generic.Dictionary<string, Texture2D>();
+        private static readonly Dictionary<string, Texture2D> Cache =
+            new Dictionary<string, Texture2D>();
 
         /// <summary>
         /// Folder searched first for &lt;name&gt;.png. A missing file falls back to the bundled icon.
