@@ -204,7 +204,7 @@ namespace ClockDaddy
             // do not count as in bed.
             if (SleepSync.TryGet(out int inBed, out _)) return inBed > 0;
 
-            SleepCounts(out inBed, out _, out int unknown);
+            SleepCounts(out inBed, out _);
             return inBed > 0;
         }
 
