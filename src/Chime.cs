@@ -293,8 +293,7 @@ namespace ClockDaddy
             // glockenspiel: E6 E6 G6 E6 E6 G6
             var notes = new[] { 1318.5f, 1318.5f, 1568.0f, 1318.5f, 1318.5f, 1568.0f };
             var starts = new[] { 0f, 0.2f, 0.4f, 0.9f, 1.1f, 1.3f };
-            int len = (int)(Rate * 2.6f);
-            var buf = new float[len];
+            var buf = new float[(int)(Rate * 2.6f)];
             for (int n = 0; n < notes.Length; n++)
                 AddTine(buf, starts[n], notes[n], 1.2f);
             return Normalize(buf, 0.7f);
@@ -303,8 +302,7 @@ namespace ClockDaddy
         private static float[] MarimbaSamples()
         {
             var notes = new[] { 523.25f, 659.25f, 783.99f, 1046.5f }; // C5 E5 G5 C6
-            int len = (int)(Rate * 1.4f);
-            var buf = new float[len];
+            var buf = new float[(int)(Rate * 1.4f)];
             for (int n = 0; n < notes.Length; n++)
                 AddMarimba(buf, n * 0.15f, notes[n], 0.8f);
             return Normalize(buf, 0.8f);
@@ -316,8 +314,7 @@ namespace ClockDaddy
             var notes = new[] { 1567.98f, 1760.0f, 2093.0f, 2349.3f, 2637.0f };
             var seq = new[] { 2, 4, 1, 3, 0, 2, 4 };
             var starts = new[] { 0f, 0.13f, 0.31f, 0.42f, 0.66f, 0.80f, 1.05f };
-            int len = (int)(Rate * 2.4f);
-            var buf = new float[len];
+            var buf = new float[(int)(Rate * 2.4f)];
             for (int i = 0; i < seq.Length; i++)
                 AddBell(buf, starts[i], notes[seq[i]], 1.3f, 2.4f, 1f - i * 0.08f);
             return Normalize(buf, 0.7f);
