@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using BepInEx;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 
@@ -258,7 +259,7 @@ namespace ClockDaddy
         // drag handling for one display: call while laying out (repaint false) - it hit-tests
         // the rect, records the grab offset on left press, a middle click resets the position, and
         // on release writes the anchor back to the config as a percentage of the screen
-        private void Drag(int id, Rect rect, float anchorDx, BepInEx.Configuration.ConfigEntry<float> px, BepInEx.Configuration.ConfigEntry<float> py)
+        private void Drag(int id, Rect rect, float anchorDx, ConfigEntry<float> px, ConfigEntry<float> py)
         {
             var e = Event.current;
             var m = e.mousePosition;
