@@ -65,7 +65,7 @@ namespace ClockDaddy
             return Format(DateTime.Today.AddMinutes(minutes % (24 * 60)));
         }
 
-        /// <summary>Formats a real, wall-clock time using the player's configured pattern.</summary>
+        /// <summary>Formats a game or real time of day using the player's configured pattern.</summary>
         public static string Format(DateTime time)
         {
             try
